@@ -105,7 +105,7 @@ public sealed class ModuleIdentity
 
     private static void AtomicWriteWithStrictPerms(string path, byte[] bytes)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(path) ?? ".");
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         // The temp file has a fixed name, so two processes creating the same identity at the same
         // moment would both write to it.
         var tempPath = path + ".tmp";
