@@ -1,3 +1,4 @@
+// Stand-in for the dashboard's hub, which is another program (see the README); not the real hub.
 using System.Net;
 using System.Net.WebSockets;
 using System.Text.Json;
