@@ -233,7 +233,8 @@ public sealed class HubConnection : IAsyncDisposable
         {
             await _sendGate.WaitAsync();
             try { await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "disposed", CancellationToken.None); }
-            catch (WebSocketException) { }
+            // The loop may have dropped and disposed this socket in the meantime.
+            catch (Exception ex) when (ex is WebSocketException or ObjectDisposedException) { }
             finally { _sendGate.Release(); }
         }
         _stop.Cancel();
