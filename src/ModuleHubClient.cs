@@ -325,9 +325,15 @@ public sealed class ModuleHubClient : IAsyncDisposable
 
         if (mode is not null && _handlers.TryGetValue(mode, out var handler))
         {
-            // The response is only sent once the handler finishes; an exception from HandleAsync
-            // propagates and no response is sent.
-            var outcome = await handler.HandleAsync(root);
+            // The response is only sent once the handler finishes; a handler that throws is
+            // answered "unavailable", so the requester does not wait out its timeout.
+            InboundResult outcome;
+            try { outcome = await handler.HandleAsync(root); }
+            catch (Exception ex)
+            {
+                _log.Warn($"Dashboard hub: handler for mode='{mode}' failed: {ex.Message}");
+                outcome = new InboundResult("unavailable");
+            }
             await SendResponseAsync(reqIdForError, requesterIdForError,
                 outcome.Status, outcome.Reason, outcome.Fields, ct);
             return;
@@ -386,9 +392,10 @@ public sealed class ModuleHubClient : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        // The gate is disposed before the hub; an EnsureModuleRegisteredAsync still in flight
-        // would hit ObjectDisposedException on Release.
-        _moduleRegisterGate.Dispose();
+        // The hub goes first and fails any EnsureModuleRegisteredAsync still in flight; the gate
+        // is disposed only once that call has released it.
         await _hub.DisposeAsync();
+        await _moduleRegisterGate.WaitAsync();
+        _moduleRegisterGate.Dispose();
     }
 }

@@ -111,18 +111,15 @@ public sealed class ModuleIdentity
         var tempPath = path + ".tmp";
         using (var fs = new FileStream(tempPath, FileMode.Create, FileAccess.Write, FileShare.None))
         {
+            // Owner read/write only (0600) on POSIX, set on the open handle before the seed is
+            // written, so neither the umask nor a leftover temp file widens it; a failure throws
+            // and nothing is moved into place.
+            if (!OperatingSystem.IsWindows())
+                File.SetUnixFileMode(fs.SafeFileHandle, UnixFileMode.UserRead | UnixFileMode.UserWrite);
             fs.Write(bytes, 0, bytes.Length);
             // Flushing to disk before the rename keeps a crash from leaving a renamed but empty
             // key file.
             fs.Flush(flushToDisk: true);
-        }
-        // Owner read/write only (0600) on POSIX.
-        if (!OperatingSystem.IsWindows())
-        {
-            // The mode is set before the move, so the final path never appears with wider
-            // permissions; a failure here leaves default permissions in place.
-            try { File.SetUnixFileMode(tempPath, UnixFileMode.UserRead | UnixFileMode.UserWrite); }
-            catch { /* best-effort */ }
         }
         // Atomic replace of any existing file.
         if (OperatingSystem.IsWindows())

@@ -29,6 +29,8 @@ public sealed class SigningTests : IDisposable
         var path = Path.Combine(_dir, "alice");
         var created = ModuleIdentity.LoadOrCreate(path, Log);
         Assert.Equal(64, new FileInfo(path).Length);
+        if (!OperatingSystem.IsWindows())
+            Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(path));
         Assert.Equal(created.PublicKeyBase64, ModuleIdentity.LoadOrCreate(path, Log).PublicKeyBase64);
 
         var message = Encoding.UTF8.GetBytes("payload");
