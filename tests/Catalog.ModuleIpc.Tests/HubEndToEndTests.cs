@@ -41,7 +41,7 @@ public sealed class HubEndToEndTests : IAsyncLifetime
     private async Task<(ModuleHubClient Client, InMemoryPublicKeyDirectory Directory)> StartAsync(string self, string peer)
     {
         var directory = new InMemoryPublicKeyDirectory();
-        var identity = ModuleIdentity.LoadOrCreate(Path.Combine(_dir, self), Log);
+        var identity = Identity(self);
         var connectedBefore = HubLogCount($"connected: '{self}'");
         var client = ModuleExample.Program.StartModule(_port, self, peer, identity, directory, Log);
         // Connected once the hub itself has taken the hello.
