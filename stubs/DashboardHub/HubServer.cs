@@ -19,6 +19,8 @@ public sealed class HubServer : IAsyncDisposable
     // Newest last; a closed connection is removed.
     private readonly List<Connection> _connections = new();
     private readonly Task _acceptLoop;
+    // Set before the listener stops: a pending accept may fail before IsListening turns false.
+    private volatile bool _stopping;
 
     private sealed record Connection(string Id, WebSocket Socket, string ServiceId, string ResponseType)
     {
@@ -42,7 +44,7 @@ public sealed class HubServer : IAsyncDisposable
         {
             HttpListenerContext context;
             try { context = await _listener.GetContextAsync(); }
-            catch (Exception) when (!_listener.IsListening) { return; }
+            catch (Exception) when (_stopping) { return; }
             if (!context.Request.IsWebSocketRequest)
             {
                 context.Response.StatusCode = 400;
@@ -163,6 +165,7 @@ public sealed class HubServer : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        _stopping = true;
         _listener.Stop();
         Connection[] open;
         lock (_connections) open = _connections.ToArray();
