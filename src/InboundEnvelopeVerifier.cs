@@ -120,7 +120,7 @@ public sealed class InboundEnvelopeVerifier
     /// </summary>
     public VerifyResult Verify(CommonEnvelopeFields common, byte[] canonicalBytes)
     {
-        // 1) envelope `to` is checked by the caller (it knows its own _agentId).
+        // 1) envelope `to` is checked by the caller (it knows its own service id).
 
         // 2) `_senderServiceId` matches the expected sender.
         if (common.SenderServiceIdStamp != _expectedSenderServiceId)
